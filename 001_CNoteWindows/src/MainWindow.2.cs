@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
         if (file != null) await global::Windows.Storage.FileIO.WriteBytesAsync(file, bytes);
     }
 
-    async void Server(object sender,RoutedEventArgs e)
+    async void SettingsClicked(object sender,RoutedEventArgs e)
     {
         var panel = new StackPanel { Spacing=12, MinWidth=370 };
         var serverBox = new TextBox { Header="Server URL", Text=ViewModel.ServerUrl, PlaceholderText="https://notes.example.com" };
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
                 if (signedIn==null) { candidate.Dispose(); candidate=null; return; }
                 // Open editors belong to the previous account, so they are disposed before the new
                 // client and token are installed.
-                foreach(var tab in editors.Values)await tab.Editor.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();ViewModel.LiveBodies.Clear();
+                foreach(var tab in editors.Values)await tab.Host.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();ViewModel.LiveBodies.Clear();
                 api?.Dispose(); api = candidate; candidate=null; var (signedInToken,user)=signedIn.Value;token=signedInToken;api.Token=token;
                 profile = new AccountProfile(api.Server.AbsoluteUri, user.Id, user.Name);
                 partition=LocalCache.Partition(api.Server,profile.UserId);AccountStore.Save(profile, token);
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
             // A failed server logout still continues into the local sign-out below.
             try { if(api!=null)await api.LogoutAsync(); } catch { ViewModel.Status="Signed out locally. Server session expires automatically."; }
             // Cached files are not cleared here, only session state and open notes.
-            foreach(var tab in editors.Values)await tab.Editor.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();AccountStore.Forget(profile);api?.Dispose();api=null;token=null;profile=null;partition=null;ViewModel.Workspaces.Clear();ViewModel.Notes.Clear();ViewModel.LiveBodies.Clear();Files.RootNodes.Clear();Backlinks.ItemsSource=null;EmptyState.Visibility=Visibility.Visible;ViewModel.AccountName="Not connected";ViewModel.Status="Signed out · cached files remain on this Windows account";
+            foreach(var tab in editors.Values)await tab.Host.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();AccountStore.Forget(profile);api?.Dispose();api=null;token=null;profile=null;partition=null;ViewModel.Workspaces.Clear();ViewModel.Notes.Clear();ViewModel.LiveBodies.Clear();Files.RootNodes.Clear();Backlinks.ItemsSource=null;EmptyState.Visibility=Visibility.Visible;ViewModel.AccountName="Not connected";ViewModel.Status="Signed out · cached files remain on this Windows account";
         }
     }
 }

@@ -140,10 +140,11 @@ public sealed partial class MainWindow
             case "window": ((App)Microsoft.UI.Xaml.Application.Current).OpenWindow(); break;
             case "search": Search.Focus(FocusState.Programmatic); break;
             case "export": if (Tabs.SelectedItem is TabViewItem item && item.Tag is string id && editors.TryGetValue(id, out var entry)) entry.Host.Post(new { type = command }); break;
-            // RenameAsync's flag is true for rename and false for delete.
-            case "rename": case "delete": if (current is not null) await RenameAsync(current, command == "rename"); break;
+            // Rename and delete act on the document in the selected tab.
+            case "rename": await RenameItem(); break;
+            case "delete": await DeleteItem(); break;
             case "members": await MembersAsync(); break;
-            case "repositories": await RepositoriesAsync(); break;
+            case "repositories": await ManageReposAsync(); break;
             case "share": await ShareFilesAsync(); break;
             case "cache": await CacheWorkspacesAsync(); break;
             case "refresh": await RefreshAsync(); break;
@@ -171,74 +172,19 @@ public sealed partial class MainWindow
 
     async void WorkspaceToolsClicked(object sender, RoutedEventArgs e)
     {
-        // The rename and delete entries pass current with the null-forgiving operator; unlike the
-        // quick-actions path, no null check is made first.
-        var menu = new MenuFlyout(); Add("New workspace", () => CreateWorkspaceAsync()); Add("Download all workspaces for offline use", CacheWorkspacesAsync); Add("Export workspace", () => ExportWorkspaceAsync()); Add("Rename or move current document", () => RenameAsync(current!, true)); Add("Delete current document", () => RenameAsync(current!, false)); Add("Workspace members", MembersAsync); Add("Code repositories", RepositoriesAsync); Add("Share files / push to Git", () => ShareFilesAsync()); Add("Refresh", RefreshAsync);
+        // The rename and delete entries act on the document in the selected tab, as in quick
+        // actions.
+        var menu = new MenuFlyout(); Add("New workspace", New); Add("Download all workspaces for offline use", CacheWorkspacesAsync); Add("Export workspace", Export); Add("Rename or move current document", RenameItem); Add("Delete current document", DeleteItem); Add("Workspace members", MembersAsync); Add("Code repositories", ManageReposAsync); Add("Share files / push to Git", () => ShareFilesAsync()); Add("Refresh", RefreshAsync);
         menu.ShowAt((FrameworkElement)sender);
         // Each menu action is wrapped so its exceptions show in the status bar; an exception in an
         // async void click handler would otherwise escape with nothing to catch it.
         void Add(string label, Func<Task> action) { var item = new MenuFlyoutItem { Text = label }; item.Click += async (_, _) => { try { await action(); } catch (Exception error) { ViewModel.Status = error.Message; } }; menu.Items.Add(item); }
     }
 
-    async Task ShareFilesAsync(Note[]? selectedNotes = null)
-    {
-        // With no explicit selection, every non-board note in the repository is exported; boards
-        // have no Markdown body to write.
-        var notes = selectedNotes ?? repository.Notes.Where(n => n.Kind != "board").ToArray();
-        if (notes.Length == 0) throw new InvalidOperationException("No Markdown documents.");
-        var folder = await PickFolderAsync();
-        if (folder is null) return;
-        var summary = new System.Text.StringBuilder("<h1>C-note Markdown</h1>").Append("<div class=\"notes\"><div class=\"head\"><span>Title</span><span>Updated</span><span>Words</span><span>Tags</span></div>");
-        HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);
-        foreach (var note in notes)
-        {
-            // Names are compared case-insensitively, so titles differing only in case still get
-            // distinct files; a clash retries with " 2", " 3" and so on, e.g. two "Plan" notes
-            // become "Plan.md" and "Plan 2.md".
-            var name = Naming.SafeFileName(note.Title + ".md"); for (var n = 2; !names.Add(name); n++) name = Naming.SafeFileName(note.Title + $" {n}.md");
-            await File.WriteAllTextAsync(Path.Combine(folder, name), note.Content);
-            // Titles, tags and file names pass through E before being placed in the HTML, while
-            // note bodies are turned into HTML by Markdown.Html.
-            summary.Append($"<div class=\"row\"><div class=\"cell\">{E(note.Title)}</div><div class=\"cell\">{time(note.UpdatedMs)}</div><div class=\"cell\">{note.WordCount}</div><div class=\"cell\">{E(string.Join(", ", note.Tags))}</div></div>");
-            summary.AppendLine($"<h2><a href=\"{E(name)}\">{E(note.Title)}</a></h2>{Markdown.Html(note.Content)}");
-        }
-        var gitCount = 0;
-        // The Git step runs before the summary, .gitignore and PDF files are written, so the
-        // commit holds only the Markdown files written so far.
-        if (MessageBox("Also create a local Git repository in the chosen folder?", "Create commit without pushing?", 4) == 6)
-        {
-            if (!Run(Git(folder, "init"))) throw new InvalidOperationException("git init failed. Is Git installed?");
-            // If add or commit fails, the exception stops the export before the HTML, .gitignore
-            // and PDF files are written.
-            if (!Run(Git(folder, "add .")) || !Run(Git(folder, $"commit -m \"C-note shared {DateTime.UtcNow:u}\""))) throw new InvalidOperationException("Git commit failed.");
-            gitCount = notes.Length; ViewModel.Status = $"Shared {notes.Length} document{(notes.Length == 1 ? "" : "s")} and committed locally";
-        }
-        summary.Append("</div>");
-        summary.Append("<style>body{font:16px Arial;color:#1c2127;max-width:1080px;margin:40px auto;padding:24px}.rows{border:1px solid #cdd4e3;border-radius:10px;padding:18px;margin:24px 0}.head,.row{display:grid;grid-template-columns:30% 22% 12% 30%;gap:20px;align-items:start;min-width:920px}.head{font-weight:600;background:#f6f8fb;border:1px solid #e0e6ef;border-radius:8px;padding:12px}.cell{padding:14px;border-bottom:1px solid #eef1f6;line-height:1.55;white-space:normal;overflow-wrap:anywhere}.notes{display:grid;gap:28px;margin-top:28px;max-width:1060px}code{background:#f0f3f8;padding:2px 5px;border-radius:4px}blockquote{border-left:4px solid #cdd4e3;margin:12px 0;padding-left:18px;color:#565f73}</style>");
-        await File.WriteAllTextAsync(Path.Combine(folder, "c-note-documents.html"), summary.ToString());
-        await File.WriteAllTextAsync(Path.Combine(folder, ".gitignore"), "*.tmp\n");
-        var pdfFailed = false;
-        // A PDF failure is caught here so the files already written are kept and the status still
-        // reports them; pdfFailed stops the later success message from overwriting this one.
-        try { await File.WriteAllBytesAsync(Path.Combine(folder, "c-note-documents.pdf"), Pdf(notes)); } catch (Exception error) { pdfFailed = true; ViewModel.Status = $"Markdown, HTML and .gitignore exported, but PDF failed: {error.Message}"; }
-        // gitCount stays 0 unless the commit step succeeded, which drops the commit clause from
-        // the status.
-        if (!pdfFailed) ViewModel.Status = $"Exported {notes.Length} Markdown document{(notes.Length == 1 ? "" : "s")}, HTML, PDF" + (gitCount == 0 ? "" : $", and committed {gitCount}");
-    }
-
-    async Task MembersAsync()
-    {
-        // Without a selected workspace or a token the command does nothing and shows nothing.
-        if (WorkspaceId is null || AccessToken is null) return;
-        var members = await Api.GetJsonAsync($"{ApiBaseUrl}/api/workspaces/{WorkspaceId}/members", AccessToken, ServerId);
-        var rows = members.EnumerateArray().Select(m => $"{m.GetProperty("username").GetString()} — {m.GetProperty("role").GetString()}").ToList();
-        await PickAsync("Members", rows.Count == 0 ? new() { "No members" } : rows);
-    }
-
     async Task RepositoriesAsync()
     {
-        if (WorkspaceId is null || AccessToken is null) return;
-        var repos = await Api.GetJsonAsync($"{ApiBaseUrl}/api/workspaces/{WorkspaceId}/repositories", AccessToken, ServerId);
+        if (api is null || ViewModel.SelectedWorkspace is not { } workspace) return;
+        var repos = await api.RequestAsync<JsonElement>(HttpMethod.Get, $"workspaces/{workspace.Id}/repositories");
         // file_count is optional; repositories without it show only their name.
         var labels = repos.EnumerateArray().Select(r => $"{r.GetProperty("name").GetString()}{(r.TryGetProperty("file_count", out var n) ? $" · {n.GetInt32()} files" : "")}").ToList();
         var choice = await PickAsync("Code repositories", labels.Count == 0 ? new() { "No Git repositories" } : labels);
@@ -251,9 +197,8 @@ public sealed partial class MainWindow
 
     async Task BrowseRepositoryAsync(string id)
     {
-        // Callers reach this only after RepositoriesAsync has checked that AccessToken is not
-        // null.
-        var files = await Api.GetJsonAsync($"{ApiBaseUrl}/api/repositories/{id}/files", AccessToken!, ServerId);
+        if (api is null || ViewModel.SelectedWorkspace is null) return;
+        var files = await api.RequestAsync<JsonElement>(HttpMethod.Get, $"repositories/{id}/files");
         if (files.GetArrayLength() == 0) { await PickAsync("Repository", new() { "No files" }); return; }
         var list = new ListView { Width = 520, Height = 340 };
         foreach (var entry in files.EnumerateArray()) list.Items.Add(entry.GetProperty("path").GetString());

@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
         if (api is not null && ViewModel.SelectedWorkspace is { } workspace)
         {
             byte[] archive = await api.DownloadAsync($"workspaces/{workspace.Id}/export");
-            await SaveBytesAsync(archive, $"{workspace.Name}.zip");
+            await CopyBytesAsync($"{workspace.Name}.zip", archive);
         }
     }
     private async Task RenameItem()
@@ -62,5 +62,19 @@ public sealed partial class MainWindow : Window
     /// and nothing is selected.
     /// </summary>
     private static void FilterCommands(ListView list, string[] commands, TextBox search) { list.ItemsSource = commands.Where(command => command.Contains(search.Text, StringComparison.OrdinalIgnoreCase)).ToArray(); list.SelectedIndex = 0; }
+    /// <summary>
+    /// A searchable list of choices; null when dismissed or when nothing matches.
+    /// </summary>
+    private async Task<string?> PickAsync(string title, List<string> choices)
+    {
+        var search = new TextBox { PlaceholderText = "Search" };
+        var list = new ListView { MinWidth = 440, MaxHeight = 360 };
+        string[] commands = [.. choices];
+        FilterCommands(list, commands, search);
+        search.TextChanged += (_, _) => FilterCommands(list, commands, search);
+        var panel = new StackPanel { Spacing = 12, Children = { search, list } };
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = panel, PrimaryButtonText = "OK", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary ? list.SelectedItem as string : null;
+    }
     private static bool MatchesEmail(JsonElement account, TextBox email) => string.Equals(account.GetProperty("email").GetString(), email.Text.Trim(), StringComparison.OrdinalIgnoreCase);
 }

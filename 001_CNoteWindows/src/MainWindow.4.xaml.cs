@@ -21,6 +21,10 @@ namespace CNote.Windows;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>
+    /// A command for the editor page, posted as {type, text}.
+    /// </summary>
+    private sealed record CommandMessage(string Type, string Text);
     private async Task InsertCodeAsync(string id)
     {
         if(api==null)return;
@@ -70,7 +74,7 @@ public sealed partial class MainWindow : Window
                 case "Refresh":await RefreshAsync();break;
                 case "Download for offline use":await CacheWorkspacesAsync();break;
                 case "Workspace members":await MembersAsync();break;
-                case "Code repositories":await RepositoriesAsync();break;
+                case "Code repositories":await ManageReposAsync();break;
                 case "Server and account":SettingsClicked(this,new RoutedEventArgs());break;
             }
         }

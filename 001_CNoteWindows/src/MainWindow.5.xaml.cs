@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using CNote.App;
 using CNote.Core;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
@@ -35,7 +34,7 @@ public sealed partial class MainWindow : Window
             await Launcher.LaunchUriAsync(uri);
     }
 
-    private async Task CreateAsync(string kind)
+    private async Task NewAsync(string kind)
     {
         if (api is null || ViewModel.SelectedWorkspace is not { } workspace) { ViewModel.Status = "Connect to a server first"; return; }
         // Viewers are stopped before the dialog opens, so they never type a path that would then

@@ -84,6 +84,51 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
+    /// The editor messages that EditorHost hands on (see DESIGN.md). A failure answers the
+    /// message's requestId with its error, else shows in the status: this runs in an async
+    /// lambda, so nothing may escape it.
+    /// </summary>
+    private async Task HandleMessageAsync(Note note, EditorHost host, JsonElement message)
+    {
+        string? request = message.TryGetProperty("requestId", out var requestId) ? requestId.GetString() : null;
+        try
+        {
+            string Text(string name) => message.GetProperty(name).GetString()!;
+            switch (Text("type"))
+            {
+                case "link": await OpenLinkAsync(Text("url")); break;
+                case "export": await ExportAsync(Text("text"), Text("name")); break;
+                case "body": ViewModel.LiveBodies[note.Id] = Text("text"); BuildTree(); UpdateBacklinks(); break;
+                case "code":
+                    var snippet = await GitResolver.ResolveAsync(Online(), host.WorkspaceId, new GitDirective("", Text("path"), message.GetProperty("start").GetInt32(), message.GetProperty("stop").GetInt32(), Text("repositoryId"), Text("commit")));
+                    host.Post(new { type = "response", requestId = request, value = new { content = snippet.Content, language = snippet.Language } });
+                    break;
+                case "directives":
+                    var resolved = new List<object>();
+                    foreach (var directive in GitDirectives.Parse(Text("markdown")))
+                    {
+                        var code = await GitResolver.ResolveAsync(Online(), host.WorkspaceId, directive);
+                        resolved.Add(new { file = directive.File, start = directive.Start, stop = directive.Stop, content = code.Content, language = code.Language });
+                    }
+                    host.Post(new { type = "response", requestId = request, value = resolved });
+                    break;
+                case "insertCode":
+                    var repositories = (await Online().RequestAsync<JsonElement>(HttpMethod.Get, $"workspaces/{Uri.EscapeDataString(host.WorkspaceId)}/repositories")).EnumerateArray().ToArray();
+                    var names = repositories.Select(r => r.GetProperty("name").GetString()!).ToList();
+                    if (await PickAsync("Insert code from", names) is { } choice) await InsertCodeAsync(repositories[names.IndexOf(choice)].GetProperty("id").GetString()!);
+                    break;
+                case "download": await ExportFileAsync($"workspaces/{Uri.EscapeDataString(host.WorkspaceId)}/attachments/{Uri.EscapeDataString(Text("id"))}", Text("name")); break;
+            }
+        }
+        catch (Exception error)
+        {
+            if (request is not null) host.Post(new { type = "response", requestId = request, error = error.Message });
+            else ViewModel.Status = error.Message;
+        }
+        ApiClient Online() => api ?? throw new InvalidOperationException("Connect to a server first");
+    }
+
+    /// <summary>
     /// The extension of name becomes the only file type offered, so a document named "notes.md"
     /// saves as "notes" with ".md" as the filter.
     /// </summary>

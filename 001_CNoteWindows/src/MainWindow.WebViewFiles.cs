@@ -18,7 +18,7 @@ public sealed partial class MainWindow
     private async Task ExportFileAsync(string uri, string name)
     {
         if (api is null) return;
-        var bytes = await api.RequestBytesAsync(HttpMethod.Get, uri);
+        var bytes = await api.DownloadAsync(uri);
         var picker = new FileSavePicker { SuggestedFileName = name };
         // Offering only the original extension keeps the saved file the same type as the download.
         picker.FileTypeChoices.Add("File", [Path.GetExtension(name)]);

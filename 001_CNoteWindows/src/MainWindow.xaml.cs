@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
         shareFlyout.Items.Add(shareItem);
         Files.ContextFlyout = shareFlyout;
         if (Microsoft.UI.Composition.SystemBackdrops.MicaController.IsSupported()) SystemBackdrop = new MicaBackdrop();
-        Root.Loaded += async (_, _) => { await RestoreAsync(); await ImportActivatedFileAsync(); _ = BackgroundRefreshAsync(); };
+        Root.Loaded += async (_, _) => { await TryRestoreSessionAsync(); await ImportActivatedFileAsync(); _ = BackgroundRefreshAsync(); };
         AppWindow.Closing += async (_, args) => {
             if (closing) return;
             // Cancel the first close so editors can be disposed before the window goes away; the
