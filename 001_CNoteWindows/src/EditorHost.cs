@@ -147,9 +147,9 @@ public sealed class EditorHost(
                     }
                     break;
                 case "ready":
-                    // The cached state is read under the "state:" key, while snapshots are written
-                    // under "local:", so a snapshot does not change what the next open receives.
-                    int[]? state = await cache.ReadAsync<int[]>(partition, "state:" + note.Id, default);
+                    // The snapshot the editor saved under "local:" is offered first, so edits made
+                    // offline survive the next open; without one, the cached "state:".
+                    int[]? state = await cache.ReadAsync<int[]>(partition, "local:" + note.Id, default) ?? await cache.ReadAsync<int[]>(partition, "state:" + note.Id, default);
                     Post(new
                     {
                         type = "open",
