@@ -46,7 +46,7 @@ api.MapPost("auth/token", async (HttpRequest request) =>
     return new { access_token = token, expires_in = (int)Store.Lifetime.TotalSeconds, user = Person(store.Find(email)!) };
 });
 api.MapGet("me", (HttpRequest request) => Person(store.Caller(request)));
-api.MapPost("logout", (HttpRequest request) => { store.Caller(request); store.SignOut(request.Headers.Authorization.ToString()[7..].Trim()); return new { }; });
+api.MapPost("logout", (HttpRequest request) => { store.Caller(request); store.SignOut(Store.Bearer(request)!); return new { }; });
 
 // Workspaces and their documents
 api.MapGet("workspaces", (HttpRequest request) =>
@@ -86,19 +86,13 @@ api.MapPost("workspaces/{ws}/documents", async (HttpRequest request, string ws) 
     await realtime.CatalogAsync(ws);
     return new { id = document.Id };
 });
-Document Writable(Account caller, string id)
-{
-    if (!store.Documents.TryGetValue(id, out var document)) throw new Refusal(404, "No such document");
-    store.Member(caller, document.Workspace, "editor");
-    return document;
-}
 api.MapPatch("documents/{id}", async (HttpRequest request, string id) =>
 {
     var caller = store.Caller(request); var path = Store.Text(await Body(request), "path");
     Document document;
     lock (store.Gate)
     {
-        document = Writable(caller, id);
+        document = store.Document(caller, id, "editor");
         if (store.Documents.Values.Any(d => d.Workspace == document.Workspace && d.Path == path && d != document)) throw new Refusal(409, "A document already has that path");
         document.Path = path; document.Updated = DateTime.UtcNow.ToString("O");
     }
@@ -109,7 +103,7 @@ api.MapDelete("documents/{id}", async (HttpRequest request, string id) =>
 {
     var caller = store.Caller(request);
     Document document;
-    lock (store.Gate) { document = Writable(caller, id); store.Documents.Remove(id); }
+    lock (store.Gate) { document = store.Document(caller, id, "editor"); store.Documents.Remove(id); }
     await realtime.CatalogAsync(document.Workspace);
     return new { };
 });

@@ -115,18 +115,11 @@ public sealed class Realtime(Store store)
         if (ack is { } n) await SendAsync(connection, $"43{n}" + JsonSerializer.Serialize(new[] { reply }));
     }
 
-    Document Open(Connection connection, string id, string needed)
-    {
-        if (!store.Documents.TryGetValue(id, out var document)) throw new Refusal(404, "No such document");
-        store.Member(connection.Account!, document.Workspace, needed);
-        return document;
-    }
-
     object Join(Connection connection, JsonElement payload)
     {
         lock (store.Gate)
         {
-            var document = Open(connection, Store.Text(payload, "noteId"), "viewer");
+            var document = store.Document(connection.Account!, Store.Text(payload, "noteId"), "viewer");
             lock (connections) connection.Documents.Add(document.Id);
             return new { state = Encoding.UTF8.GetBytes(document.Body).Select(b => (int)b) };
         }
@@ -138,7 +131,7 @@ public sealed class Realtime(Store store)
         string id;
         lock (store.Gate)
         {
-            var document = Open(connection, Store.Text(payload, "id"), "editor");
+            var document = store.Document(connection.Account!, Store.Text(payload, "id"), "editor");
             document.Body = Encoding.UTF8.GetString(state); document.Updated = DateTime.UtcNow.ToString("O");
             id = document.Id;
         }
@@ -148,8 +141,9 @@ public sealed class Realtime(Store store)
 
     object Watch(Connection connection, JsonElement payload)
     {
-        lock (store.Gate) store.Member(connection.Account!, Store.Text(payload, "workspaceId"));
-        lock (connections) connection.Workspaces.Add(payload.GetProperty("workspaceId").GetString()!);
+        Space space;
+        lock (store.Gate) space = store.Member(connection.Account!, Store.Text(payload, "workspaceId")).Space;
+        lock (connections) connection.Workspaces.Add(space.Id);
         return new { };
     }
 }

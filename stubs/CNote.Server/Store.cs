@@ -61,13 +61,14 @@ public sealed class Store
                 ? Accounts.First(a => a.Id == entry.Account) : null;
     }
 
-    /// <summary>The caller of a REST request, from its Bearer token: 401 without a valid one.</summary>
-    public Account Caller(HttpRequest request)
+    public static string? Bearer(HttpRequest request)
     {
         var header = request.Headers.Authorization.ToString();
-        return ByToken(header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..].Trim() : null)
-            ?? throw new Refusal(401, "Sign in first");
+        return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..].Trim() : null;
     }
+
+    /// <summary>The caller of a REST request, from its Bearer token: 401 without a valid one.</summary>
+    public Account Caller(HttpRequest request) => ByToken(Bearer(request)) ?? throw new Refusal(401, "Sign in first");
 
     /// <summary>The workspace and the caller's role in it; 404 where the caller is no member,
     /// 403 where the role is below the one needed. Call inside the gate.</summary>
@@ -78,6 +79,14 @@ public sealed class Store
         if (Array.IndexOf(Roles, role) < Array.IndexOf(Roles, needed))
             throw new Refusal(403, needed == "owner" ? "Only owners can do this" : "This workspace is read only for you");
         return (space, role);
+    }
+
+    /// <summary>A document of a workspace where the caller has the role needed. Call inside the gate.</summary>
+    public Document Document(Account account, string id, string needed)
+    {
+        if (!Documents.TryGetValue(id, out var document)) throw new Refusal(404, "No such document");
+        Member(account, document.Workspace, needed);
+        return document;
     }
 
     /// <summary>A repository the caller reaches through a workspace it is linked to, with the
