@@ -197,7 +197,7 @@ public sealed partial class MainWindow
 
     async Task BrowseRepositoryAsync(string id)
     {
-        if (api is null || ViewModel.SelectedWorkspace is null) return;
+        if (api is null) return;
         var files = await api.RequestAsync<JsonElement>(HttpMethod.Get, $"repositories/{id}/files");
         if (files.GetArrayLength() == 0) { await PickAsync("Repository", new() { "No files" }); return; }
         var list = new ListView { Width = 520, Height = 340 };
