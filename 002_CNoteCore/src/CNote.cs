@@ -54,6 +54,7 @@ namespace CNote.Core
 				}
 				catch (JsonException) { }
 				catch (KeyNotFoundException) { }
+				catch (InvalidOperationException) { }
 				throw new ApiException((int)response.StatusCode, message);
 			}
 			return await response.Content.ReadFromJsonAsync<T>(ct) ?? throw new InvalidDataException("Empty server response");
