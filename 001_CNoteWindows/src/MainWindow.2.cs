@@ -89,10 +89,11 @@ public sealed partial class MainWindow : Window
         }
         if(result==ContentDialogResult.Secondary&&profile!=null)
         {
-            // A failed server logout still continues into the local sign-out below.
-            try { if(api!=null)await api.LogoutAsync(); } catch { ViewModel.Status="Signed out locally. Server session expires automatically."; }
+            // A failed server logout still continues into the local sign-out below, and its notice stays.
+            var signedOut="Signed out · cached files remain on this Windows account";
+            try { if(api!=null)await api.LogoutAsync(); } catch { signedOut="Signed out locally. Server session expires automatically."; }
             // Cached files are not cleared here, only session state and open notes.
-            foreach(var tab in editors.Values)await tab.Host.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();AccountStore.Forget(profile);api?.Dispose();api=null;token=null;profile=null;partition=null;ViewModel.Workspaces.Clear();ViewModel.Notes.Clear();ViewModel.LiveBodies.Clear();Files.RootNodes.Clear();Backlinks.ItemsSource=null;EmptyState.Visibility=Visibility.Visible;ViewModel.AccountName="Not connected";ViewModel.Status="Signed out · cached files remain on this Windows account";
+            foreach(var tab in editors.Values)await tab.Host.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();AccountStore.Forget(profile);api?.Dispose();api=null;token=null;profile=null;partition=null;ViewModel.Workspaces.Clear();ViewModel.Notes.Clear();ViewModel.LiveBodies.Clear();Files.RootNodes.Clear();Backlinks.ItemsSource=null;EmptyState.Visibility=Visibility.Visible;ViewModel.AccountName="Not connected";ViewModel.Status=signedOut;
         }
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class MainWindow
     async Task SaveBytesAsync(byte[] bytes, string name)
     {
         var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = name };
-        picker.FileTypeChoices.Add("Markdown", new[] { ".md", ".pdf" });
+        picker.FileTypeChoices.Add("File", new[] { string.IsNullOrEmpty(Path.GetExtension(name)) ? ".bin" : Path.GetExtension(name) });
         InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
         var file = await picker.PickSaveFileAsync();
         if (file is null) return;
@@ -150,7 +150,7 @@ public sealed partial class MainWindow
             case "refresh": await RefreshAsync(); break;
         }
     }
-    async void CommandsShortcut(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { args.Handled = true; await CommandsAsync(); }
+    async void CommandsShortcut(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { args.Handled = true; try { await CommandsAsync(); } catch (Exception error) { ViewModel.Status = error.Message; } }
 
     async Task<string?> PromptAsync(string title, string label, string value = "")
     {

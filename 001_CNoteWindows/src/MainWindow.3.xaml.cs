@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
     /// Resets the selection to the first match after each filter; with no match the list is empty
     /// and nothing is selected.
     /// </summary>
-    private static void FilterCommands(ListView list, string[] commands, TextBox search) { list.ItemsSource = commands.Where(command => command.Contains(search.Text, StringComparison.OrdinalIgnoreCase)).ToArray(); list.SelectedIndex = 0; }
+    private static void FilterCommands(ListView list, string[] commands, TextBox search) { var matches = commands.Where(command => command.Contains(search.Text, StringComparison.OrdinalIgnoreCase)).ToArray(); list.ItemsSource = matches; list.SelectedIndex = matches.Length > 0 ? 0 : -1; }
     /// <summary>
     /// A searchable list of choices; null when dismissed or when nothing matches.
     /// </summary>

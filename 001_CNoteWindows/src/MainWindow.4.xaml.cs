@@ -45,9 +45,9 @@ public sealed partial class MainWindow : Window
         var panel=new StackPanel{Spacing=10};panel.Children.Add(paths);panel.Children.Add(start);panel.Children.Add(end);var dialog=new ContentDialog{Title="Insert source reference",Content=panel,PrimaryButtonText="Insert",CloseButtonText="Cancel",XamlRoot=Root.XamlRoot};
         if(await dialog.ShowAsync()!=ContentDialogResult.Primary||paths.SelectedItem is not string path)return;
         // Accepts at most 5000 lines counting both ends: first 1, last 5000 gives a difference of
-        // 4999. A last line before the first is rejected, and the exception leaves this method
-        // without inserting anything.
-        if(end.Value<start.Value||end.Value-start.Value>4999)throw new ArgumentException("Choose a range of 1–5000 lines");
+        // 4999. An empty field (NaN) or a last line before the first is rejected, and the exception
+        // leaves this method without inserting anything.
+        if(double.IsNaN(start.Value)||double.IsNaN(end.Value)||end.Value<start.Value||end.Value-start.Value>4999)throw new ArgumentException("Choose a range of 1–5000 lines");
         // Inserts only when the selected tab's tag is a note id with an open editor; otherwise the
         // dialogs complete and nothing is written. The path is escaped, so a slash in "src/a.cs"
         // becomes %2F and stays one segment after the commit.
@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
         var search=new TextBox{PlaceholderText="Type a command…"};
         // Each keystroke re-filters the full command list and reselects the first match; with no
         // match the selection is empty and Run does nothing.
-        search.TextChanged+=(_,_)=>{list.ItemsSource=commands.Where(c=>c.Contains(search.Text,StringComparison.OrdinalIgnoreCase)).ToArray();list.SelectedIndex=0;};
+        search.TextChanged+=(_,_)=>{var matches=commands.Where(c=>c.Contains(search.Text,StringComparison.OrdinalIgnoreCase)).ToArray();list.ItemsSource=matches;list.SelectedIndex=matches.Length>0?0:-1;};
         var panel=new StackPanel{Spacing=12};panel.Children.Add(search);panel.Children.Add(list);
         var dialog=new ContentDialog{Title="Commands",Content=panel,PrimaryButtonText="Run",CloseButtonText="Cancel",XamlRoot=Root.XamlRoot};
         if(await dialog.ShowAsync()!=ContentDialogResult.Primary||list.SelectedItem is not string command)return;

@@ -20,9 +20,9 @@ public sealed partial class MainWindow : Window
     {
         if (url.StartsWith("cnote-wiki:"))
         {
-            // Skips the 11-character "cnote-wiki:" prefix, then unescapes and drops ".md" so
-            // "Notes%2FA.md" resolves as "Notes/A".
-            var target = Uri.UnescapeDataString(url[11..]).Replace(".md", "");
+            // Skips the 11-character "cnote-wiki:" prefix, then unescapes; Resolve drops a trailing
+            // ".md", so "Notes%2FA.md" resolves as "Notes/A".
+            var target = Uri.UnescapeDataString(url[11..]);
             var note = NoteLinks.Resolve(ViewModel.Notes, target);
             // A null result covers both no match and several matches; either way nothing opens and
             // only the status changes.

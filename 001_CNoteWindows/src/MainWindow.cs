@@ -25,12 +25,12 @@ public sealed partial class MainWindow : Window
         {
             await api.DiscoverAsync();
             // A valid token for a different user must not open this profile's cache. The resulting
-            // exception falls through to the offline path.
+            // exception drops the client and token, as an unsupported protocol does.
             if ((await api.MeAsync()).Id != profile.UserId)
                 throw new InvalidDataException("Account identity changed");
             await LoadWorkspacesAsync();
         }
-        catch (NotSupportedException reason)
+        catch (Exception reason) when (reason is NotSupportedException or InvalidDataException)
         {
             api.Dispose();
             api = null;

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         Root.SizeChanged += (_, _) => ResizeEditors();
         var shareFlyout = new MenuFlyout();
         var shareItem = new MenuFlyoutItem { Text = "Share or push to Git…" };
-        shareItem.Click += async (_, _) => await ShareSelectedFileAsync();
+        shareItem.Click += async (_, _) => { try { await ShareSelectedFileAsync(); } catch (Exception error) { ViewModel.Status = error.Message; } };
         shareFlyout.Items.Add(shareItem);
         Files.ContextFlyout = shareFlyout;
         if (Microsoft.UI.Composition.SystemBackdrops.MicaController.IsSupported()) SystemBackdrop = new MicaBackdrop();
@@ -161,8 +161,9 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception) { notes = await cache.ReadAsync<Note[]>(partition, "notes:" + workspace.Id) ?? []; ViewModel.Status = "Offline catalog · reconnecting automatically"; }
         // The workspace may have changed while the catalogue was loading; a late result for the
-        // old workspace is dropped so it does not overwrite the newer tree.
-        if (ViewModel.SelectedWorkspace?.Id != workspace.Id) return;
+        // old workspace is dropped so it does not overwrite the newer tree, and the new
+        // workspace's catalogue, whose own refresh was dropped meanwhile, is loaded instead.
+        if (ViewModel.SelectedWorkspace?.Id != workspace.Id) { refreshing = false; await RefreshAsync(); return; }
         ViewModel.Notes.Clear(); ViewModel.Notes.AddRange(notes); BuildTree(); UpdateBacklinks();
         }
         finally { refreshing = false; }

@@ -47,4 +47,4 @@ public sealed record User(string Id,string Email,string Name);
 public sealed record Session([property:System.Text.Json.Serialization.JsonPropertyName("access_token")]string AccessToken,[property:System.Text.Json.Serialization.JsonPropertyName("expires_in")]int ExpiresIn,User User);
 public sealed record Workspace(string Id,string Name,string Role);
 public sealed record Note(string Id,string Path,string Kind,string Body,string Updated)
-{ public string Title => System.IO.Path.GetFileName(Path).Replace(".board.json","").Replace(".md",""); }
+{ public string Title => System.IO.Path.GetFileName(Path) switch { var name when name.EndsWith(".board.json") => name[..^11], var name when name.EndsWith(".md") => name[..^3], var name => name }; }
