@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
         var search=new TextBox{PlaceholderText="Type a command…"};
         // Each keystroke re-filters the full command list and reselects the first match; with no
         // match the selection is empty and Run does nothing.
-        search.TextChanged+=(_,_)=>{var matches=commands.Where(c=>c.Contains(search.Text,StringComparison.OrdinalIgnoreCase)).ToArray();list.ItemsSource=matches;list.SelectedIndex=matches.Length>0?0:-1;};
+        search.TextChanged+=(_,_)=>FilterCommands(list,commands,search);
         var panel=new StackPanel{Spacing=12};panel.Children.Add(search);panel.Children.Add(list);
         var dialog=new ContentDialog{Title="Commands",Content=panel,PrimaryButtonText="Run",CloseButtonText="Cancel",XamlRoot=Root.XamlRoot};
         if(await dialog.ShowAsync()!=ContentDialogResult.Primary||list.SelectedItem is not string command)return;
