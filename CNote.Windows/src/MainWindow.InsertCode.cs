@@ -15,7 +15,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
-using UtUri = System.Uri;
 
 namespace CNote.Windows;
 
@@ -51,7 +50,7 @@ public sealed partial class MainWindow : Window
         // Inserts only when the selected tab's tag is a note id with an open editor; otherwise the
         // dialogs complete and nothing is written. The path is escaped, so a slash in "src/a.cs"
         // becomes %2F and stays one segment after the commit.
-        if(Tabs.SelectedItem is TabViewItem tab&&tab.Tag is string noteId&&editors.TryGetValue(noteId,out var view))view.Item2.Post(new CommandMessage("insert",$"\n[Source code](cnote://code/{id}/{commit}/{Uri.EscapeDataString(path)}#L{(int)start.Value}-L{(int)end.Value})\n"));
+        if(Tabs.SelectedItem is TabViewItem tab&&tab.Tag is string noteId&&editors.TryGetValue(noteId,out var editor))editor.Host.Post(new CommandMessage("insert",$"\n[Source code](cnote://code/{id}/{commit}/{Uri.EscapeDataString(path)}#L{(int)start.Value}-L{(int)end.Value})\n"));
     }
     private async Task CommandPaletteAsync()
     {
