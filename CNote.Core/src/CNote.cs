@@ -34,13 +34,12 @@ namespace CNote.Core
 		public ApiClient(Uri server, HttpMessageHandler? handler = null)
 		{
 			Server = ServerAddress.Parse(server.AbsoluteUri);
-			var messageHandler = handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
-			http = new HttpClient(messageHandler) { BaseAddress = Server, Timeout = TimeSpan.FromSeconds(20) };
+			http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = Server, Timeout = TimeSpan.FromSeconds(20) };
 		}
 
 		public async Task<T> RequestAsync<T>(HttpMethod method, string path, object? body = null, CancellationToken ct = default)
 		{
-			using var request = new HttpRequestMessage(method, "api/v1/" + path);
+			using var request = new HttpRequestMessage(method, Protocol.Api + path);
 			if (Token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
 			if (body is not null) request.Content = JsonContent.Create(body);
 			using var response = await http.SendAsync(request, ct);
@@ -83,7 +82,7 @@ namespace CNote.Core
 
 		public async Task<byte[]> DownloadAsync(string path, CancellationToken ct = default)
 		{
-			using var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/" + path);
+			using var request = new HttpRequestMessage(HttpMethod.Get, Protocol.Api + path);
 			request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
 			using var response = await http.SendAsync(request, ct);
 			if (!response.IsSuccessStatusCode) throw new ApiException((int)response.StatusCode, "Download failed");
@@ -92,7 +91,7 @@ namespace CNote.Core
 
 		public async Task UploadAsync(string path, byte[] bytes, CancellationToken ct = default)
 		{
-			using var request = new HttpRequestMessage(HttpMethod.Put, "api/v1/" + path);
+			using var request = new HttpRequestMessage(HttpMethod.Put, Protocol.Api + path);
 			request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
 			request.Content = new ByteArrayContent(bytes);
 			request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
