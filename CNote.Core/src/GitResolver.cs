@@ -32,7 +32,7 @@ public sealed class LocalCache
 	/// cache keys.
 	/// </summary>
 	public static string Partition(Uri server,string userId)=>Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(ServerAddress.Parse(server.AbsoluteUri).AbsoluteUri+"\n"+userId)));
-	private string FileFor(string partition,string key){ var path=Path.Combine(root,Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(partition+"/"+key)))+".json"); return path; }
+	private string FileFor(string partition,string key)=>Path.Combine(root,Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(partition+"/"+key)))+".json");
 	/// <summary>
 	/// Writing to a unique temp file and then moving it over the target means readers see either
 	/// the old or the complete new file; the finally removes a leftover temp after a failure.

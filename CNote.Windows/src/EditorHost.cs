@@ -294,13 +294,10 @@ public sealed class EditorHost(
             Post(new { type = "disconnected", message = "Offline · changes stay on this device" });
             try
             {
-                double delay = 30.0;
-                double factor = 2;
-                int next = attempt++;
                 // Backoff is 2^attempt seconds with the exponent capped at 5, then capped at 30,
                 // plus up to one second of jitter: attempts 0,1,2,3,4 wait about 1,2,4,8,16 s and
                 // every later attempt about 30 s.
-                await Task.Delay(TimeSpan.FromSeconds(Math.Min(delay, Math.Pow(factor, Math.Min(next, 5))) + Random.Shared.NextDouble()), lifetime.Token);
+                await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, Math.Pow(2, Math.Min(attempt++, 5))) + Random.Shared.NextDouble()), lifetime.Token);
             }
             catch (OperationCanceledException)
             {

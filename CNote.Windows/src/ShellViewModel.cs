@@ -25,5 +25,5 @@ public partial class ShellViewModel : ObservableObject
     /// A note links to the target when a [[name]] or [[name|label]] link resolves to it; the
     /// target's own links to itself never count.
     /// </summary>
-    public IEnumerable<Note> Backlinks(Note target) => Notes.Where(n => n.Id != target.Id && Regex.Matches(LiveBodies.GetValueOrDefault(n.Id, n.Body) ?? "", @"\[\[([^\]|]+)(?:\|[^\]]+)?\]\]").Cast<Match>().Any(m => NoteLinks.Resolve(Notes, m.Groups[1].Value)?.Id == target.Id));
+    public IEnumerable<Note> Backlinks(Note target) => Notes.Where(n => n.Id != target.Id && Regex.Matches(LiveBodies.GetValueOrDefault(n.Id, n.Body) ?? "", @"\[\[([^\]|]+)(?:\|[^\]]+)?\]\]").Any(m => NoteLinks.Resolve(Notes, m.Groups[1].Value)?.Id == target.Id));
 }
