@@ -141,8 +141,8 @@ public sealed partial class MainWindow
             case "search": Search.Focus(FocusState.Programmatic); break;
             case "export": if (Tabs.SelectedItem is TabViewItem item && item.Tag is string id && editors.TryGetValue(id, out var entry)) entry.Host.Post(new { type = command }); break;
             // Rename and delete act on the document in the selected tab.
-            case "rename": await RenameItem(); break;
-            case "delete": await DeleteItem(); break;
+            case "rename": await RenameDocumentAsync(); break;
+            case "delete": await DeleteDocumentAsync(); break;
             case "members": await MembersAsync(); break;
             case "repositories": await ManageReposAsync(); break;
             case "share": await ShareFilesAsync(); break;
@@ -174,7 +174,7 @@ public sealed partial class MainWindow
     {
         // The rename and delete entries act on the document in the selected tab, as in quick
         // actions.
-        var menu = new MenuFlyout(); Add("New workspace", New); Add("Download all workspaces for offline use", CacheWorkspacesAsync); Add("Export workspace", Export); Add("Rename or move current document", RenameItem); Add("Delete current document", DeleteItem); Add("Workspace members", MembersAsync); Add("Code repositories", ManageReposAsync); Add("Share files / push to Git", () => ShareFilesAsync()); Add("Refresh", RefreshAsync);
+        var menu = new MenuFlyout(); Add("New workspace", NewWorkspaceAsync); Add("Download all workspaces for offline use", CacheWorkspacesAsync); Add("Export workspace", ExportWorkspaceAsync); Add("Rename or move current document", RenameDocumentAsync); Add("Delete current document", DeleteDocumentAsync); Add("Workspace members", MembersAsync); Add("Code repositories", ManageReposAsync); Add("Share files / push to Git", () => ShareFilesAsync()); Add("Refresh", RefreshAsync);
         menu.ShowAt((FrameworkElement)sender);
         // Each menu action is wrapped so its exceptions show in the status bar; an exception in an
         // async void click handler would otherwise escape with nothing to catch it.

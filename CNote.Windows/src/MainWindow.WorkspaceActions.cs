@@ -17,13 +17,13 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(item);
     }
 
-    private async Task New()
+    private async Task NewWorkspaceAsync()
     {
         if (api is null) return;
         string? name = await PromptAsync("New workspace", "Name", "");
-        if (!string.IsNullOrWhiteSpace(name)) { await api.RequestAsync<JsonElement>(HttpMethod.Post, $"workspaces", new { name }); await LoadWorkspacesAsync(); }
+        if (!string.IsNullOrWhiteSpace(name)) { await api.RequestAsync<JsonElement>(HttpMethod.Post, "workspaces", new { name }); await LoadWorkspacesAsync(); }
     }
-    private async Task Export()
+    private async Task ExportWorkspaceAsync()
     {
         if (api is not null && ViewModel.SelectedWorkspace is { } workspace)
         {
@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
             await CopyBytesAsync($"{workspace.Name}.zip", archive);
         }
     }
-    private async Task RenameItem()
+    private async Task RenameDocumentAsync()
     {
         // Only a document open in a tab can be renamed; the tab's Tag carries the document id used
         // in the request.
@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         open.Tab.Header = Path.GetFileName(path);
         await RefreshAsync();
     }
-    private async Task DeleteItem()
+    private async Task DeleteDocumentAsync()
     {
         // Stops at the first failing check: no api, no selected tab tagged with an id, the id not
         // open in editors, or the user declining. The server delete runs only after confirmation.
