@@ -3,7 +3,7 @@ using CNote.Core;
 
 namespace CNote.Core.Tests;
 
-// The rules the jobs rest on that need no server.
+// The core's rules that need no server.
 public class RulesTests
 {
     [Fact]

@@ -4,8 +4,8 @@ using System.Text.Json;
 
 namespace CNote.Core.Tests;
 
-// Each job of the core, through its own classes as the app joins them, against the stand-in.
-public class ServerJobsTests(StandIn server) : IClassFixture<StandIn>
+// The core's calls to a server, through its own classes as the app uses them, against the stand-in.
+public class ServerTests(StandIn server) : IClassFixture<StandIn>
 {
     static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
     static LocalCache NewCache() => new(Directory.CreateTempSubdirectory().FullName);
