@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
                 // Open editors belong to the previous account, so they are disposed before the new
                 // client and token are installed.
                 foreach(var tab in editors.Values)await tab.Host.DisposeAsync(); editors.Clear();Tabs.TabItems.Clear();ViewModel.LiveBodies.Clear();
-                api?.Dispose(); api = candidate; candidate=null; var (signedInToken,user)=signedIn.Value;token=signedInToken;api.Token=token;
+                api?.Dispose(); api = candidate; candidate=null; (token,var user)=signedIn.Value;api.Token=token;
                 profile = new AccountProfile(api.Server.AbsoluteUri, user.Id, user.Name);
                 partition=LocalCache.Partition(api.Server,profile.UserId);AccountStore.Save(profile, token);
                 ViewModel.ServerUrl = profile.Server; ViewModel.AccountName = profile.Name;

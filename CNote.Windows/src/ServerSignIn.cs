@@ -78,7 +78,7 @@ public static class ServerSignIn
                 e.Handled = true;
                 if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) && Permitted(uri)) core.Navigate(e.Uri);
             };
-            core.NavigationCompleted += async (_, i) => await CheckAsync();
+            core.NavigationCompleted += async (_, _) => await CheckAsync();
             timer.Tick += async (_, _) => await CheckAsync();
             timer.Start();
             core.Navigate(new Uri(api.Server, "signin").AbsoluteUri);
