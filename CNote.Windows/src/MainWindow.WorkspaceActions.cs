@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
     {
         // Only a document open in a tab can be renamed; the tab's Tag carries the document id used
         // in the request.
-        if (api is null || Tabs.SelectedItem is not TabViewItem { Tag: string id } || !editors.TryGetValue(id, out (TabViewItem Tab, EditorHost Editor, Note Note) open)) return;
+        if (api is null || Tabs.SelectedItem is not TabViewItem { Tag: string id } || !editors.TryGetValue(id, out var open)) return;
         string? path = await PromptAsync("Rename or move", "Document path", open.Note.Path);
         if (string.IsNullOrWhiteSpace(path)) return;
         await api.RequestAsync<JsonElement>(HttpMethod.Patch, $"documents/{id}", new { path });
@@ -48,11 +48,11 @@ public sealed partial class MainWindow : Window
     {
         // Stops at the first failing check: no api, no selected tab tagged with an id, the id not
         // open in editors, or the user declining. The server delete runs only after confirmation.
-        if (api is null || Tabs.SelectedItem is not TabViewItem { Tag: string id } || !editors.TryGetValue(id, out (TabViewItem Tab, EditorHost Editor, Note Note) open) || await ConfirmAsync($"Delete {open.Note.Title}?", "This removes the document from the shared workspace for everyone. Export a copy first if needed.") is false) return;
+        if (api is null || Tabs.SelectedItem is not TabViewItem { Tag: string id } || !editors.TryGetValue(id, out var open) || await ConfirmAsync($"Delete {open.Note.Title}?", "This removes the document from the shared workspace for everyone. Export a copy first if needed.") is false) return;
         await api.RequestAsync<JsonElement>(HttpMethod.Delete, $"documents/{id}");
         // Disposes the editor before removing its entry and tab, so no open editor is left without
         // a tab to close it.
-        await open.Editor.DisposeAsync(); editors.Remove(id); Tabs.TabItems.Remove(open.Tab); await RefreshAsync();
+        await open.Host.DisposeAsync(); editors.Remove(id); Tabs.TabItems.Remove(open.Tab); await RefreshAsync();
     }
     private Task Share() => ShareFilesAsync(null);
 
