@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-        if ((args.Tab.Tag as string) is { } id && editors.TryGetValue(id, out var editor)) { await editor.Host.DisposeAsync(); editors.Remove(id); }
+        if (args.Tab.Tag is string id && editors.TryGetValue(id, out var editor)) { await editor.Host.DisposeAsync(); editors.Remove(id); }
         Tabs.TabItems.Remove(args.Tab); await SaveTabsAsync(); EmptyState.Visibility = Tabs.TabItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed; UpdateBacklinks();
         }
         catch (Exception exception) { ViewModel.Status = "Local save failed; export before closing: " + exception.Message; }
